@@ -90,15 +90,15 @@ namespace JellyfinPlugin
 
                 // In this verbatim string, doubled quotes give one quote and doubled braces give
                 // literal bash braces. The script passes the argument after -i to the plugin
-                // endpoint with a one-second limit, adds -vf crop=... when it gets a non-empty
-                // reply, and otherwise runs FFmpeg unchanged.
+                // endpoint with a one-second limit, adds -vf crop=... before the last argument,
+                // the output, when it gets a non-empty reply, and otherwise runs FFmpeg unchanged.
                 var scriptContent = $@"#!/bin/bash
 # Zmienna przechowująca ścieżkę do prawdziwego FFmpeg Jellyfina
 REAL_FFMPEG=""{realFfmpegPath}""
 
 # Znajdujemy ścieżkę pliku wejściowego (argument po -i)
 INPUT_FILE=""""
-for i in ""${{!@}}""; do
+for ((i = 1; i <= $#; i++)); do
     if [[ ""${{@:$i:1}}"" == ""-i"" ]]; then
         INPUT_FILE=""${{@:$i+1:1}}""
         break
@@ -110,7 +110,7 @@ if [ -n ""$INPUT_FILE"" ]; then
     CROP_DATA=$(curl -s --max-time 1 -G --data-urlencode ""Path=$INPUT_FILE"" http://127.0.0.1:8096/BlackBarRemover/CropByPath)
     
     if [ -n ""$CROP_DATA"" ] && [ ""$CROP_DATA"" != """" ]; then
-        exec ""$REAL_FFMPEG"" ""$@"" -vf ""crop=$CROP_DATA""
+        exec ""$REAL_FFMPEG"" ""${{@:1:$#-1}}"" -vf ""crop=$CROP_DATA"" ""${{@: -1}}""
         exit 0
     fi
 fi
