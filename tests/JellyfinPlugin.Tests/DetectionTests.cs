@@ -17,7 +17,7 @@ namespace JellyfinPlugin.Tests
             var text = Path.Combine(folder.Root, "notes.mp4");
             File.WriteAllText(text, "no video here");
 
-            Assert.Equal(TestFolder.ClipCrop, await CropHelper.DetectCropAsync(folder.AddClip("clip.mp4"), 0.15));
+            Assert.Equal(TestFolder.ClipCrop, await CropHelper.DetectCropAsync(await folder.AddClip("clip.mp4"), 0.15));
             Assert.Equal(string.Empty, await CropHelper.DetectCropAsync(text, 0.15));
         }
 
@@ -33,7 +33,7 @@ namespace JellyfinPlugin.Tests
             var updated = new TaskCompletionSource();
             app.Services.GetRequiredService<ILibraryManager>().ItemUpdated += (_, _) => updated.TrySetResult();
 
-            folder.AddClip("new.mp4");
+            await folder.AddClip("new.mp4");
             (await TestFolder.Http.PostAsync("/Library/Refresh", null)).EnsureSuccessStatusCode();
             var finished = await Task.WhenAny(updated.Task, Task.Delay(enabled ? 30000 : 3000)) == updated.Task;
 
@@ -47,8 +47,8 @@ namespace JellyfinPlugin.Tests
         public async Task ScanTask_StoresCropOrEmpty_LeavesScannedItems_AndEndsAt100()
         {
             using var folder = new TestFolder();
-            folder.AddClip("bars.mp4");
-            folder.AddClip("scanned.mp4");
+            await folder.AddClip("bars.mp4");
+            await folder.AddClip("scanned.mp4");
             await TestFolder.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=duration=1", Path.Combine(folder.Media, "audio.mp4"));
             await using var app = folder.Server();
             var items = app.Services.GetRequiredService<Library>().Root.Children.ToDictionary(i => i.Name);
@@ -67,7 +67,7 @@ namespace JellyfinPlugin.Tests
         public async Task ScanTask_ScansNothing_WhenDisabled()
         {
             using var folder = new TestFolder();
-            folder.AddClip("bars.mp4");
+            await folder.AddClip("bars.mp4");
             await using var app = folder.Server();
             Plugin.Instance!.Configuration.IsEnabled = false;
             var progress = new Recorder();

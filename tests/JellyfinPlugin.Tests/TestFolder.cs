@@ -43,11 +43,11 @@ namespace JellyfinPlugin.Tests
         /// <summary>
         /// Makes a 640x272 picture padded with black bars to 640x360, keyframes every 10 frames.
         /// </summary>
-        public string AddClip(string name)
+        public async Task<string> AddClip(string name)
         {
             var path = Path.Combine(Media, name);
-            Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc2=size=640x272:rate=25:duration=2",
-                "-vf", "pad=640:360:0:44:black", "-g", "10", "-pix_fmt", "yuv420p", path).Wait();
+            await Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc2=size=640x272:rate=25:duration=2",
+                "-vf", "pad=640:360:0:44:black", "-g", "10", "-pix_fmt", "yuv420p", path);
             return path;
         }
 
