@@ -125,7 +125,8 @@ exec ""$REAL_FFMPEG"" ""$@""
                 if (Environment.OSVersion.Platform == PlatformID.Unix)
                 {
                     // The server runs this path as its encoder, so it needs the execute bit.
-                    Process.Start("chmod", new[] { "+x", wrapperPath });
+                    using var chmod = Process.Start("chmod", new[] { "+x", wrapperPath });
+                    chmod.WaitForExit();
                 }
 
                 _logger.LogInformation("Wygenerowano skrypt FFmpeg Wrapper w lokalizacji: {Path}", wrapperPath);

@@ -65,9 +65,10 @@ public class BlackBarController : ControllerBase
     [Produces("application/javascript")]
     public ContentResult GetClientScript()
     {
-        // The crop is read as "w:h:x:y" against a 1920x1080 frame. For example, 1920:800:0:140
-        // clips 12.96% top and bottom, which gives a scale of 1.35. A new item is fetched only
-        // when a different video element appears, checked every 2 seconds.
+        // The crop is read as "w:h:x:y" against the video's own frame size, known once its
+        // metadata has loaded. For example, 1920:800:0:140 in a 1920x1080 video clips 12.96% top
+        // and bottom, which gives a scale of 1.35. A new item is fetched only when a different
+        // video element appears, checked every 2 seconds.
         var script = @"
 (function() {
     console.log('Black Bar Remover: Script loaded');
@@ -75,6 +76,12 @@ public class BlackBarController : ControllerBase
 
     function applyCrop(cropData) {
         if (!currentVideoElement) return;
+        if (!currentVideoElement.videoWidth) {
+            currentVideoElement.addEventListener('loadedmetadata', () => applyCrop(cropData), { once: true });
+            return;
+        }
+        const frameWidth = currentVideoElement.videoWidth;
+        const frameHeight = currentVideoElement.videoHeight;
         const parts = cropData.split(':');
         if (parts.length === 4) {
             const w = parseInt(parts[0]);
@@ -82,10 +89,10 @@ public class BlackBarController : ControllerBase
             const x = parseInt(parts[2]);
             const y = parseInt(parts[3]);
             
-            const topPercent = (y / 1080) * 100;
-            const bottomPercent = ((1080 - (y + h)) / 1080) * 100;
-            const leftPercent = (x / 1920) * 100;
-            const rightPercent = ((1920 - (x + w)) / 1920) * 100;
+            const topPercent = (y / frameHeight) * 100;
+            const bottomPercent = ((frameHeight - (y + h)) / frameHeight) * 100;
+            const leftPercent = (x / frameWidth) * 100;
+            const rightPercent = ((frameWidth - (x + w)) / frameWidth) * 100;
             
             currentVideoElement.style.clipPath = `inset(${topPercent}% ${rightPercent}% ${bottomPercent}% ${leftPercent}%)`;
             

@@ -90,6 +90,7 @@ namespace JellyfinHost
             app.MapControllers();
             app.MapGet("/Items", () => library.Root.Children.Select(i => new { i.Id, i.Name, i.Path, i.ProviderIds }));
             app.MapPost("/Library/Refresh", () => library.Scan(true));
+            app.MapGet("/Videos/{id}/stream", (Guid id) => Results.File(library.Root.Children.Single(i => i.Id == id).Path, "video/mp4", enableRangeProcessing: true));
             app.MapPost("/ScheduledTasks/Running/{key}", async (string key, CancellationToken cancellationToken) =>
             {
                 var task = typeof(Plugin).Assembly.GetTypes()

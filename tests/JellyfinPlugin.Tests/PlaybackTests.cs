@@ -33,18 +33,20 @@ namespace JellyfinPlugin.Tests
             await app.StopAsync();
         }
 
-        [Fact]
-        public async Task ClientScript_CropsThePlayersVideo()
+        [Theory]
+        [InlineData(1920, 1080, "1920:800:0:140")]
+        [InlineData(3840, 2160, "3840:1600:0:280")]
+        public async Task ClientScript_CropsThePlayersVideo_AgainstItsOwnFrameSize(int frameWidth, int frameHeight, string crop)
         {
             using var folder = new TestFolder();
             File.WriteAllText(Path.Combine(folder.Media, "clip.mp4"), string.Empty);
             await using var app = folder.Server();
             await app.StartAsync();
             var movie = app.Services.GetRequiredService<Library>().Root.Children.Single();
-            movie.ProviderIds["BlackBarCrop"] = "1920:800:0:140";
+            movie.ProviderIds["BlackBarCrop"] = crop;
             var player = Path.Combine(folder.Root, "player.js");
             File.WriteAllText(player, $$"""
-                const video = { style: {} };
+                const video = { style: {}, videoWidth: {{frameWidth}}, videoHeight: {{frameHeight}} };
                 globalThis.document = { querySelector: () => video };
                 globalThis.window = { location: { hash: '#/video?id={{movie.Id}}' } };
                 const serverFetch = fetch;
