@@ -88,7 +88,7 @@ namespace JellyfinPlugin
                         }
                         video.ProviderIds["BlackBarCrop"] = cropData;
 
-                        await _libraryManager.UpdateItemAsync(video, video, MediaBrowser.Controller.Library.ItemUpdateType.MetadataEdit, CancellationToken.None);
+                        await _libraryManager.UpdateItemAsync(video, video, ItemUpdateType.MetadataEdit, CancellationToken.None);
                         _logger.LogInformation("Zapisano proporcje crop {CropData} dla pliku {Path}", cropData, path);
                     }
                 }

@@ -77,13 +77,13 @@ namespace JellyfinPlugin.Tasks
                         
                         if (item.ProviderIds == null)
                         {
-                            item.ProviderIds = new System.Collections.Generic.Dictionary<string, string>();
+                            item.ProviderIds = new Dictionary<string, string>();
                         }
                         // An empty value is stored when no bars are found. The key alone marks the
                         // item as scanned, so later runs skip it.
                         item.ProviderIds["BlackBarCrop"] = cropData ?? string.Empty;
                         
-                        await _libraryManager.UpdateItemAsync(item, item, MediaBrowser.Controller.Library.ItemUpdateType.MetadataEdit, cancellationToken);
+                        await _libraryManager.UpdateItemAsync(item, item, ItemUpdateType.MetadataEdit, cancellationToken);
                         
                         if (!string.IsNullOrEmpty(cropData))
                         {
